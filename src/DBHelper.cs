@@ -14,7 +14,7 @@ namespace MailCrypt.DB
         {
             get
             {
-                return new ConnectionString() { Filename = fiDatabaseFile.FullName, Password = passPhrase, Mode = LiteDB.FileMode.Shared };
+                return new ConnectionString() { Filename = fiDatabaseFile.FullName, Password = passPhrase, Connection = ConnectionType.Shared };
             }
         }
 
@@ -62,7 +62,7 @@ namespace MailCrypt.DB
                 if (col.Find(p => p.EMail.ToLower() == key.ToLower()).Count() > 1)
                 {
                     int idToKeep = col.Find(p => p.EMail.ToLower() == key.ToLower()).First().Id;
-                    col.Delete(p => p.EMail.ToLower() == key.ToLower() && p.Id != idToKeep);
+                    col.DeleteMany(p => p.EMail.ToLower() == key.ToLower() && p.Id != idToKeep);
                 }
 
                 //Get existing entry.
@@ -85,7 +85,18 @@ namespace MailCrypt.DB
         {
             using (var db = new LiteDatabase(connectionString))
             {
-                db.Engine.Shrink(newPassword);
+                try
+                {
+                    db.Rebuild(new LiteDB.Engine.RebuildOptions() { Password = newPassword });
+                }
+                catch (LiteException)
+                {
+                    //LiteDB 5 re-opens the rebuilt file with the old password and throws, though the file is written under the new one
+                    if (!CheckDBPassword(newPassword))
+                    {
+                        throw;
+                    }
+                }
             }
             setPassPhrase(newPassword);
         }
@@ -152,7 +163,7 @@ namespace MailCrypt.DB
             }
             catch (LiteException lEx)
             {
-                if (lEx.ErrorCode == 123)         //LiteDB throws this ErrorCode if there is a wrong password
+                if (lEx.ErrorCode == LiteException.INVALID_PASSWORD)         //LiteDB throws this ErrorCode if there is a wrong password
                 {
                     return false;
                 }
@@ -284,7 +295,7 @@ namespace MailCrypt.DB
                     {
                         var col = db.GetCollection<PasswordEntry>("passwordEntries");
 
-                        col.Delete(p => p.EMail == entry.EMail);
+                        col.DeleteMany(p => p.EMail == entry.EMail);
                     }
                 }
                 else
@@ -362,7 +373,7 @@ namespace MailCrypt.DB
 
                 foreach (var dblEntry in dblEntries)
                 {
-                    col.Delete(p => p.Id == dblEntry.Id);
+                    col.DeleteMany(p => p.Id == dblEntry.Id);
                 }
 
             }
