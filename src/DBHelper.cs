@@ -18,7 +18,7 @@ namespace MailCrypt.DB
             }
         }
 
-        private static string passPhrase = @"DEFAULT_PASSPHRASE_PLACEHOLDER";
+        private static string passPhrase = defaultPassPhrase;
         private const string defaultPassPhrase = @"DEFAULT_PASSPHRASE_PLACEHOLDER";
 
         /// <summary>
