@@ -349,9 +349,7 @@ namespace MailCrypt.DB
                               group g by g.EMail.ToLower() into grp
                               where grp.Count() > 1
                               from grpEntries in grp.Skip(1)
-                              select grpEntries
-                                  into p
-                                  select p.EMail).ToList();
+                              select grpEntries.EMail).ToList();
 
             }
             return listResult;
@@ -369,7 +367,7 @@ namespace MailCrypt.DB
                                   group g by g.EMail.ToLower() into grp
                                   where grp.Count() > 1
                                   from grpEntries in grp.Skip(1)
-                                  select grpEntries into p select p);
+                                  select grpEntries);
 
                 foreach (var dblEntry in dblEntries)
                 {
